@@ -93,7 +93,7 @@ internal static class Program
         {
             // A limit of zero or less means not activated. Closing the licence form without OK
             // exits.
-            using var licenseForm = new LicenseForm(db, allowClose: true);
+            using var licenseForm = new LicenseForm(db, esPrimeraVez: true);
             if (licenseForm.ShowDialog() != DialogResult.OK)
                 return;
         }

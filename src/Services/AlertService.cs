@@ -14,7 +14,9 @@ public class AlertService : IDisposable
     private readonly HttpClient _http;
     private readonly string _erpUrl;
 
-    private const string BM_URL = "https://erp.checkpoint-alerts.example/ws_checkpoint.php";
+    // config.json's AlertUrl, when set, replaces the built-in address.
+    private static string BM_URL => string.IsNullOrEmpty(ConfigService.Config.AlertUrl)
+        ? "https://erp.checkpoint-alerts.example/ws_checkpoint.php" : ConfigService.Config.AlertUrl;
     private const string BM_TOKEN = "YOUR_API_TOKEN";
 
     private readonly string _codigoSucursal;

@@ -127,6 +127,10 @@ namespace DraveVio.Services
                         continue;
                     }
                     var equipos = _db.GetEquiposActivos(maxEas);
+                    // A gate already running keeps its live object, the one its workers update,
+                    // so Equipos shows their connection state.
+                    equipos = equipos.Select(e => _cancellations.ContainsKey(e.Codigo)
+                        ? _equipos.FirstOrDefault(v => v.Codigo == e.Codigo) ?? e : e).ToList();
                     _equipos = equipos;
 
                     // Gates no longer returned by the database have their workers cancelled and
@@ -234,6 +238,7 @@ namespace DraveVio.Services
                     }
 
                     _db.UpdateUltimoSync(equipo.Codigo);
+                    equipo.UltimoSync = DateTime.Now;
                     OnEstadoCambiado?.Invoke();
                 }
                 catch (Exception ex)
