@@ -6,7 +6,8 @@ namespace DraveVio.Services
     public class DatabaseService : IDisposable
     {
         private readonly string _connectionString;
-        private MySqlConnection? _connection;
+        // One connection per thread: the sync workers and the UI query at the same time.
+        private readonly ThreadLocal<MySqlConnection?> _connection = new(trackAllValues: true);
 
         public DatabaseService(string mysqlIp)
         {
@@ -32,16 +33,17 @@ namespace DraveVio.Services
 
         private MySqlConnection GetConnection()
         {
-            // All methods share this one connection and reopen it when it is closed or broken.
-            // MySqlConnection allows only one open data reader at a time, so no other query may
-            // run on this service while a reader from it is still open.
-            if (_connection == null || _connection.State != System.Data.ConnectionState.Open)
+            // All methods on a thread share its connection and reopen it when it is closed or
+            // broken. MySqlConnection allows only one open data reader at a time, so no other
+            // query may run on that thread while a reader from it is still open.
+            var conn = _connection.Value;
+            if (conn == null || conn.State != System.Data.ConnectionState.Open)
             {
-                _connection?.Dispose();
-                _connection = new MySqlConnection(_connectionString);
-                _connection.Open();
+                conn?.Dispose();
+                conn = _connection.Value = new MySqlConnection(_connectionString);
+                conn.Open();
             }
-            return _connection;
+            return conn;
         }
 
         public void InitializeTables()
@@ -459,8 +461,11 @@ namespace DraveVio.Services
         /// </summary>
         public void Dispose()
         {
-            _connection?.Close();
-            _connection?.Dispose();
+            foreach (var conn in _connection.Values)
+            {
+                conn?.Close();
+                conn?.Dispose();
+            }
         }
     }
 }
