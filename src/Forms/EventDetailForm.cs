@@ -35,7 +35,11 @@ public class EventDetailForm : Form
         // The photo is looked up in PicsPath as the toast does; a missing file shows none.
         var imgPath = string.IsNullOrEmpty(evento.ArticuloImagen) ? "" : Path.Combine(ConfigService.Config.PicsPath, evento.ArticuloImagen);
         if (File.Exists(imgPath))
-            stack.Controls.Add(new PictureBox { Size = new Size(200, 200), SizeMode = PictureBoxSizeMode.Zoom, Image = Image.FromFile(imgPath) });
+        {
+            // A copy, so the photo file is not kept locked while the dialog is open.
+            using var original = Image.FromFile(imgPath);
+            stack.Controls.Add(new PictureBox { Size = new Size(200, 200), SizeMode = PictureBoxSizeMode.Zoom, Image = new Bitmap(original) });
+        }
 
         stack.Controls.Add(DialogStyle.Etiqueta("Nota:"));
         _txtNota = new TextBox
