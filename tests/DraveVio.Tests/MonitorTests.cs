@@ -175,6 +175,11 @@ public class MonitorTests
         Assert.Equal("Online", grid.Rows[0].Cells["Conectada"].Value);
         Assert.Equal("DraveVio — Sincronizando", Campo<NotifyIcon>(monitor, "_trayIcon").Text);
 
+        // SyncService re-reads the doors every 30 s; the running gate keeps its live state.
+        Esperar(() => false, 31);
+        Assert.Equal(("Online", 2), ((string)grid.Rows[0].Cells["Conectada"].Value, (int)grid.Rows[0].Cells["EPCs"].Value));
+        Assert.NotEqual("Nunca", grid.Rows[0].Cells["UltimoSync"].Value);
+
         gate.Detener();
         Assert.True(Esperar(() => grid.Rows.Count == 1 && (string)grid.Rows[0].Cells["Conectada"].Value == "Offline"));
         Assert.Equal("DraveVio — Error", Campo<NotifyIcon>(monitor, "_trayIcon").Text);
