@@ -240,7 +240,7 @@ public class MainForm : Form
             DefaultCellStyle = new DataGridViewCellStyle
             {
                 Font = new Font("Segoe UI", 9f), Padding = new Padding(10, 0, 10, 0),
-                SelectionBackColor = Color.FromArgb(219, 234, 254), SelectionForeColor = Color.Black
+                ForeColor = Color.Black, SelectionBackColor = Color.FromArgb(219, 234, 254), SelectionForeColor = Color.Black
             }
         };
         return grid;

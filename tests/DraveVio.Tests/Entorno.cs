@@ -21,6 +21,17 @@ public static class Entorno
     public static readonly string Raiz = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
 
     /// <summary>
+    /// When the test run ends, whichever test ran last, the licence's door count is back to 0, so
+    /// that only a user who sets parametros.eas runs the program licensed.
+    /// </summary>
+    static Entorno()
+    {
+        EventHandler sinLicencia = (s, e) => Sql("UPDATE parametros SET eas = 0");
+        AppDomain.CurrentDomain.DomainUnload += sinLicencia;
+        AppDomain.CurrentDomain.ProcessExit += sinLicencia;
+    }
+
+    /// <summary>
     /// A DatabaseService as Program makes it, on tables emptied for the test, with the given
     /// licence door count.
     /// </summary>
