@@ -147,7 +147,7 @@ internal static class Program
         {
             var exePath = System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
             if (string.IsNullOrEmpty(exePath)) return;
-            var existing = RunCmd("schtasks", "/query /tn \"DraveVio_Watchdog\" 2>nul");
+            var existing = RunCmd("schtasks", "/query /tn \"DraveVio_Watchdog\"");
             // The task is matched only by name, so its stored exe path is never refreshed.
             if (existing.Contains("DraveVio_Watchdog")) return;
             // Every minute, at highest privileges. /f overwrites a task with the same name. The

@@ -6,12 +6,10 @@ namespace DraveVio.Models;
 public class AppConfig
 {
     public string MysqlIp { get; set; } = "";
+    public string MysqlUser { get; set; } = "root";
+    public string MysqlPass { get; set; } = "YOUR_DB_PASSWORD";
     public string PicsPath { get; set; } = "";
     public string PicsUser { get; set; } = "";
     public string PicsPass { get; set; } = "";
     public string Licencia { get; set; } = "";
-    /// <summary>
-    /// URL of the guards' alert server. Empty uses AlertService's built-in address.
-    /// </summary>
-    public string AlertUrl { get; set; } = "";
 }

@@ -14,9 +14,9 @@ public class AlertService : IDisposable
     private readonly HttpClient _http;
     private readonly string _erpUrl;
 
-    // config.json's AlertUrl, when set, replaces the built-in address.
-    private static string BM_URL => string.IsNullOrEmpty(ConfigService.Config.AlertUrl)
-        ? "https://erp.checkpoint-alerts.example/ws_checkpoint.php" : ConfigService.Config.AlertUrl;
+    // The address given to the constructor (empresa.servidor), when set, replaces the built-in one.
+    private string BM_URL => string.IsNullOrEmpty(_erpUrl)
+        ? "https://erp.checkpoint-alerts.example/ws_checkpoint.php" : _erpUrl;
     private const string BM_TOKEN = "YOUR_API_TOKEN";
 
     private readonly string _codigoSucursal;

@@ -11,8 +11,9 @@ namespace DraveVio.Services
 
         public DatabaseService(string mysqlIp)
         {
-            // Only the host comes from the caller; the port, database and account are fixed.
-            _connectionString = $"Server={mysqlIp};Port=4000;Database=pos;User=root;Password=YOUR_DB_PASSWORD;SslMode=None;";
+            // Only the host comes from the caller and the account from config.json; the port and
+            // database are fixed. TLS is used whenever the server offers it.
+            _connectionString = $"Server={mysqlIp};Port=4000;Database=pos;User={ConfigService.Config.MysqlUser};Password={ConfigService.Config.MysqlPass};SslMode=Preferred;";
         }
 
         /// <summary>

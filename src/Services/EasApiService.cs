@@ -193,8 +193,9 @@ namespace DraveVio.Services
                     new StringContent(body, System.Text.Encoding.UTF8, "application/json")));
             }
 
-            // The status is not checked here. An error reply's body is parsed like a success, and
-            // a non-JSON body throws to the caller.
+            // An error status, a second 401 included, throws to the caller, as does a non-JSON body.
+            if (!response.IsSuccessStatusCode)
+                throw new Exception($"LoadEpcs failed: {response.StatusCode}");
             var json = await response.Content.ReadAsStringAsync();
             // A null or empty body yields a blank message rather than null.
             return JsonConvert.DeserializeObject<EasSimpleMessage>(json) ?? new EasSimpleMessage();
@@ -205,7 +206,7 @@ namespace DraveVio.Services
         /// </summary>
         public async Task<EasSimpleMessage> UnloadEpcs(List<string> epcs)
         {
-            // Same shape as LoadEpcs, including the single 401 retry and the unchecked status.
+            // Same shape as LoadEpcs, including the single 401 retry and the status check.
             await EnsureAuth();
             var body = JsonConvert.SerializeObject(epcs);
             var response = await _http.SendAsync(MakeRequest(HttpMethod.Post, "/api/v1/unload",
@@ -218,6 +219,8 @@ namespace DraveVio.Services
                     new StringContent(body, System.Text.Encoding.UTF8, "application/json")));
             }
 
+            if (!response.IsSuccessStatusCode)
+                throw new Exception($"UnloadEpcs failed: {response.StatusCode}");
             var json = await response.Content.ReadAsStringAsync();
             return JsonConvert.DeserializeObject<EasSimpleMessage>(json) ?? new EasSimpleMessage();
         }

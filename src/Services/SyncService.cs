@@ -19,10 +19,10 @@ namespace DraveVio.Services
         private CancellationTokenSource? _mainCts;
         /// <summary>
         /// Both dictionaries are keyed by gate Codigo. A key in _cancellations means that gate's
-        /// workers are running.
+        /// workers are running. Stop uses them from the UI thread while MainLoop changes them.
         /// </summary>
-        private readonly Dictionary<int, EasApiService> _apis = new();
-        private readonly Dictionary<int, CancellationTokenSource> _cancellations = new();
+        private readonly ConcurrentDictionary<int, EasApiService> _apis = new();
+        private readonly ConcurrentDictionary<int, CancellationTokenSource> _cancellations = new();
         private List<EasEquipo> _equipos = new();
         private AlertService? _alertService;
         private string _codigoEmpresa = "";
@@ -101,7 +101,7 @@ namespace DraveVio.Services
             // Worker tokens are linked to this one. Disposing the clients below also ends their
             // pending HTTP calls at once.
             _mainCts?.Cancel();
-            foreach (var cts in _cancellations.Values) cts.Cancel();
+            foreach (var cts in _cancellations.Values) { cts.Cancel(); cts.Dispose(); }
             _cancellations.Clear();
             foreach (var api in _apis.Values) api.Dispose();
             _apis.Clear();
@@ -141,8 +141,9 @@ namespace DraveVio.Services
                         if (!activeCodes.Contains(code))
                         {
                             _cancellations[code].Cancel();
-                            _cancellations.Remove(code);
-                            if (_apis.ContainsKey(code)) { _apis[code].Dispose(); _apis.Remove(code); }
+                            _cancellations[code].Dispose();
+                            _cancellations.TryRemove(code, out _);
+                            if (_apis.ContainsKey(code)) { _apis[code].Dispose(); _apis.TryRemove(code, out _); }
                             Log($"Worker detenido para equipo #{code}");
                         }
                     }
@@ -201,8 +202,8 @@ namespace DraveVio.Services
                         for (int i = 0; i < toLoad.Count; i += 50)
                         {
                             var batch = toLoad.Skip(i).Take(50).ToList();
-                            // The reply is only logged. The next cycle's diff sends again whatever
-                            // did not land.
+                            // A success is only logged and an error status throws. The next cycle's
+                            // diff sends again whatever did not land.
                             var r = await api.LoadEpcs(batch);
                             Log($"[{equipo.Nombre}] Load: {batch.Count} EPCs → {r.message}");
                             await Task.Delay(200, ct);
@@ -354,14 +355,14 @@ namespace DraveVio.Services
                                 // Actualizar timestamp de última alarma para este EPC
                                 _ultimasAlarmas[ev.epc] = DateTime.Now;
                                 
-                                // TimestampEvento is the local processing time, not the gate's ts.
+                                // TimestampEvento is the gate's ts, which ExisteEvento matches.
                                 var evento = new EasEvento
                                 {
                                     EquipoCodigo = equipo.Codigo,
                                     Epc = ev.epc ?? "",
                                     Sku = ev.sku ?? "",
                                     Response = int.TryParse(ev.response, out var r) ? r : 0,
-                                    TimestampEvento = DateTime.Now
+                                    TimestampEvento = eventTs
                                 };
 
                                 _db.InsertEvento(evento);
@@ -369,9 +370,9 @@ namespace DraveVio.Services
                                 // still move the cursor.
                                 if (evento.Response == 0)
                                 {
-                                    // Article name, image and code come from the first row
-                                    // GetEventos returns, not from this event's fields.
-                                    var datos = _db.GetEventos(null, null, null, 1);
+                                    // Article name, image and code come from this event's own
+                                    // row among the gate's latest.
+                                    var datos = _db.GetEventos(null, null, equipo.Codigo).Where(d => d.Codigo == evento.Codigo).ToList();
                                     if (datos.Count > 0)
                                     {
                                         evento.PuertaNombre = equipo.Nombre;
@@ -508,7 +509,7 @@ namespace DraveVio.Services
 
         private void StopAllWorkers()
         {
-            foreach (var cts in _cancellations.Values) cts.Cancel();
+            foreach (var cts in _cancellations.Values) { cts.Cancel(); cts.Dispose(); }
             _cancellations.Clear();
             foreach (var api in _apis.Values) api.Dispose();
             _apis.Clear();

@@ -47,10 +47,16 @@ public class ArranqueTests
         Assert.Contains("No se pudo conectar", estado.Text);
         Assert.Null(form.ResultIp);
 
+        // The stubs' server offers TLS, as MySQL does, so the connection that is accepted, a new
+        // one once the pools are empty, is encrypted.
+        int Cifradas() => Convert.ToInt32(Sql("SELECT VARIABLE_VALUE FROM information_schema.GLOBAL_STATUS WHERE VARIABLE_NAME = 'SSL_ACCEPTS'"));
+        MySql.Data.MySqlClient.MySqlConnection.ClearAllPools();
+        var cifradas = Cifradas();
         txtIp.Text = "localhost";
         aceptar.PerformClick();
         Assert.Equal(DialogResult.OK, form.DialogResult);
         Assert.Equal("localhost", form.ResultIp);
+        Assert.True(Cifradas() > cifradas);
     }
 
     [Fact]

@@ -22,14 +22,18 @@ public static class Entorno
 
     /// <summary>
     /// When the test run ends, whichever test ran last, the licence's door count is back to 0, so
-    /// that only a user who sets parametros.eas runs the program licensed.
+    /// that only a user who sets parametros.eas runs the program licensed, and empresa.servidor is
+    /// back to the alert server it named before the tests pointed it at theirs.
     /// </summary>
     static Entorno()
     {
-        EventHandler sinLicencia = (s, e) => Sql("UPDATE parametros SET eas = 0");
-        AppDomain.CurrentDomain.DomainUnload += sinLicencia;
-        AppDomain.CurrentDomain.ProcessExit += sinLicencia;
+        var servidor = Sql("SELECT servidor FROM empresa")!;
+        EventHandler alTerminar = (s, e) => Sql("UPDATE parametros SET eas = 0; UPDATE empresa SET servidor = @s", ("@s", servidor));
+        AppDomain.CurrentDomain.DomainUnload += alTerminar;
+        AppDomain.CurrentDomain.ProcessExit += alTerminar;
     }
+
+    public static void ServidorDeAlertas(string url) => Sql("UPDATE empresa SET servidor = @s", ("@s", url));
 
     /// <summary>
     /// A DatabaseService as Program makes it, on tables emptied for the test, with the given

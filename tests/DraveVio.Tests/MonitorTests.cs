@@ -106,7 +106,7 @@ public class MonitorTests
     public void DetalleEvento_MarcaResueltaConNotaYCierraLaAlertaDeLosVigiladores()
     {
         using var alertas = new StandIn("AlertServer");
-        ConfigService.Config.AlertUrl = alertas.Url;
+        ServidorDeAlertas(alertas.Url);
         using var db = BaseLimpia(1);
         var puerta = new EasEquipo { Nombre = "Entrada", Ip = "127.0.0.1" };
         db.SaveEquipo(puerta);

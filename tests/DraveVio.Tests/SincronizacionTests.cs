@@ -19,7 +19,7 @@ public sealed class SincronizacionTests : IDisposable
 
     public SincronizacionTests()
     {
-        ConfigService.Config.AlertUrl = _alertas.Url + "/ws_checkpoint.php";
+        ServidorDeAlertas(_alertas.Url + "/ws_checkpoint.php");
         Sql("INSERT INTO articulos VALUES (1, 'Campera de jean', '')");
     }
 
@@ -69,6 +69,12 @@ public sealed class SincronizacionTests : IDisposable
         Assert.Equal(new[] { "50", "50", "10" }, Tandas("Load"));
         Assert.Equal(new[] { "50", "50", "50", "1" }, Tandas("Unload"));
         Assert.Equal(120, _sync!.Equipos.Single().EpcsEnBlacklist);
+
+        // A gate that refuses the load, here with a second 401, is an error, not a blank reply.
+        var ajena = Puerta();
+        ajena.Password = "otra";
+        var error = Assert.Throws<AggregateException>(() => Task.Run(() => new EasApiService(ajena).LoadEpcs(enBase)).Wait());
+        Assert.Equal("LoadEpcs failed: Unauthorized", error.InnerException!.Message);
     }
 
     [Fact]
@@ -105,7 +111,7 @@ public sealed class SincronizacionTests : IDisposable
         _db.SaveEquipo(puerta);
         var evento = new EasEvento { EquipoCodigo = puerta.Codigo, Epc = "EPC-1", TimestampEvento = DateTime.Now };
         _db.InsertEvento(evento);
-        var alerta = Task.Run(() => new AlertService("", "1", "").EnviarAlerta(evento, "1")).Result;
+        var alerta = Task.Run(() => new AlertService(_alertas.Url, "1", "").EnviarAlerta(evento, "1")).Result;
         _db.UpdateEventoAlertaId(evento.Codigo, alerta.alerta_id);
         Post(_alertas.Url, $"{{\"codigo_empresa\":\"1\",\"action\":\"resolver_alerta\",\"alerta_id\":{alerta.alerta_id},\"estado\":\"falsa_alarma\",\"resolucion_nota\":\"Era del local\",\"resuelto_por_nombre\":\"Juan\"}}");
 
