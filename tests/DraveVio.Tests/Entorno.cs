@@ -27,8 +27,8 @@ public static class Entorno
     /// </summary>
     static Entorno()
     {
-        var servidor = Sql("SELECT servidor FROM empresa")!;
-        EventHandler alTerminar = (s, e) => Sql("UPDATE parametros SET eas = 0; UPDATE empresa SET servidor = @s", ("@s", servidor));
+        var servidor = (string)Sql("SELECT servidor FROM empresa")!;
+        EventHandler alTerminar = (s, e) => { Sql("UPDATE parametros SET eas = 0"); ServidorDeAlertas(servidor); };
         AppDomain.CurrentDomain.DomainUnload += alTerminar;
         AppDomain.CurrentDomain.ProcessExit += alTerminar;
     }
