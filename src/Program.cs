@@ -61,7 +61,7 @@ internal static class Program
             }
 
             // Si mysqlIp quedó null, mostrar SetupForm (config inicial o reconfiguración)
-            if (mysqlIp == null!)
+            if (mysqlIp == null)
             {
                 using var setup = new SetupForm();
                 // Cancelling setup ends the app before anything is saved.
