@@ -15,8 +15,8 @@ namespace DraveVio.Services
     public class EasApiService
     {
         /// <summary>
-        /// Lines are ordered by number; EasApiService keeps the equipo it is given and writes its
-        /// token, expiry and connection state back into it.
+        /// EasApiService keeps the equipo it is given and writes its token, expiry and connection
+        /// state back into it.
         /// </summary>
         private HttpClient _http;  // no readonly para poder resetear
         private readonly EasEquipo _equipo;
