@@ -223,7 +223,7 @@ public class MainForm : Form
 
     private DataGridView MakeGrid()
     {
-        var grid = new DataGridView
+        return new DataGridView
         {
             Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false,
             SelectionMode = DataGridViewSelectionMode.FullRowSelect,
@@ -243,7 +243,6 @@ public class MainForm : Form
                 ForeColor = Color.Black, SelectionBackColor = Color.FromArgb(219, 234, 254), SelectionForeColor = Color.Black
             }
         };
-        return grid;
     }
 
     private void SetupTrayIcon()

@@ -49,7 +49,6 @@ namespace DraveVio.Services
 
         public void InitializeTables()
         {
-            var conn = GetConnection();
             ExecuteNonQuery(@"
                 CREATE TABLE IF NOT EXISTS eas_equipos (
                     codigo INT AUTO_INCREMENT PRIMARY KEY,
