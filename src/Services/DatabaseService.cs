@@ -463,8 +463,14 @@ namespace DraveVio.Services
         {
             foreach (var conn in _connection.Values)
             {
-                conn?.Close();
-                conn?.Dispose();
+                // A worker thread may still be reading on its own connection; closing it then
+                // fails, and that worker's next query fails instead.
+                try
+                {
+                    conn?.Close();
+                    conn?.Dispose();
+                }
+                catch { }
             }
         }
     }
