@@ -85,6 +85,7 @@ internal static class Program
         {
             MessageBox.Show($"Error inicializando base de datos:\n{ex.Message}", "Error",
                 MessageBoxButtons.OK, MessageBoxIcon.Error);
+            db.Dispose();
             return;
         }
 
@@ -95,7 +96,10 @@ internal static class Program
             // exits.
             using var licenseForm = new LicenseForm(db, esPrimeraVez: true);
             if (licenseForm.ShowDialog() != DialogResult.OK)
+            {
+                db.Dispose();
                 return;
+            }
         }
 
         // Verificar que pics sea accesible (setup si no)
